@@ -179,10 +179,10 @@ internal class SetupForm : Form
         }
         Directory.CreateDirectory(dir);
 
-        // Entries are kept only if their full path starts with baseDir. The trailing backslash
+        // Entries are kept only if their full path starts with baseDir. The trailing separator
         // stops a sibling such as "Velribex2" from matching "Velribex" as a prefix. The comparison
         // ignores case because Windows paths are case-insensitive.
-        var baseDir = Path.GetFullPath(dir).TrimEnd('\\') + '\\';
+        var baseDir = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         using (var payload = UiToolkit.Res("payload.zip") ?? throw new Exception("Установщик повреждён: внутри нет файлов программы."))
         using (var zip = new ZipArchive(payload, ZipArchiveMode.Read))
         {
@@ -257,7 +257,7 @@ internal class SetupForm : Form
         using (var root = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall", true))
             if (root is not null)
                 foreach (var sub in root.GetSubKeyNames())
-                    if (sub != "Velribex")
+                    if (!sub.Equals("Velribex", StringComparison.OrdinalIgnoreCase))
                     {
                         using var k = root.OpenSubKey(sub);
                         if (k?.GetValue("DisplayName") as string == "Velribex")
@@ -292,7 +292,7 @@ internal class SetupForm : Form
     {
         // The shortcut is built through the WScript.Shell COM object with late binding. The
         // explicit release frees the COM objects without waiting for the finalizer.
-        var t = Type.GetTypeFromProgID("WScript.Shell")!;
+        var t = Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell")!;
         var shell = Activator.CreateInstance(t)!;
         var sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk })!;
         var st = sc.GetType();
@@ -301,7 +301,7 @@ internal class SetupForm : Form
         st.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] { target + ",0" });
         st.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] { "Velribex — фильмы и сериалы" });
         st.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
-        Marshal.FinalReleaseComObject(sc); Marshal.FinalReleaseComObject(shell);
+        if (Marshal.IsComObject(sc)) { Marshal.FinalReleaseComObject(sc); Marshal.FinalReleaseComObject(shell); }
     }
 
     protected override void OnPaintBackground(PaintEventArgs e)
