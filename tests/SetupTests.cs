@@ -132,7 +132,7 @@ public class SetupTests
     {
         var dir = Path.Combine(NewHome(), "Velribex");
         var stray = Path.Combine(dir, "stray.txt");
-        var form = new SetupForm();
+        using var form = new SetupForm();
         void Install(bool shortcut) => typeof(SetupForm).GetMethod("DoInstall", Private)!.Invoke(form, new object[] { dir, shortcut });
         Directory.CreateDirectory(dir);
         File.WriteAllText(stray, "");
