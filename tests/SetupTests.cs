@@ -25,9 +25,7 @@ public class SetupTests
     // Mono's default for LocalApplicationData under a home folder, where the installer puts the app.
     static string ProgramDir(string home) => Path.Combine(home, ".local", "share", "Programs", "Velribex");
 
-    // The installer as a user starts it, with a home and temp folder of its own: this process keeps
-    // its own copy of the registry keys it has read, so a key written by another process is read
-    // back from Mono's file.
+    // The installer as a user starts it, with a home and temp folder of its own.
     static int Run(string args, string home)
     {
         var psi = new ProcessStartInfo("mono", $"\"{typeof(SetupForm).Assembly.Location}\" {args}") { UseShellExecute = false };
@@ -90,6 +88,8 @@ public class SetupTests
         var dir = ProgramDir(home);
         Assert.True(File.Exists(Path.Combine(dir, "Velribex.exe")) && File.Exists(Path.Combine(dir, "Uninstall Velribex.exe")));
         Assert.Equal(Path.Combine(dir, "Velribex.exe"), File.ReadLines(Path.Combine(home, "Desktop", "Velribex.lnk")).First());
+        // Mono keeps the registry keys this process has read in memory, so a key written by
+        // another process is read back from Mono's file.
         var values = File.ReadAllText(Path.Combine(home, ".mono/registry/CurrentUser", UninstallKey.ToLowerInvariant().Replace('\\', '/'), "velribex/values.xml"));
         Assert.Contains($">{dir}</value>", values);
         Assert.Contains("name=\"EstimatedSize\"", values);
