@@ -73,15 +73,15 @@ internal class SetupForm : Form
 
     void Relayout()
     {
-        bool o = stage == "options";
+        bool options = stage == "options";
         primary.Visible = stage != "installing";
-        secondary.Visible = stage == "welcome" || o || stage == "error";
+        secondary.Visible = stage == "welcome" || options || stage == "error";
         progress.Visible = stage == "installing";
-        desktopShortcut.Visible = launchAfter.Visible = browse.Visible = o;
-        primary.Place(240, o ? 340 : 296, 240, 50);
-        secondary.Place(240, o ? 394 : 356, 240, 30);
+        desktopShortcut.Visible = launchAfter.Visible = browse.Visible = options;
+        primary.Place(240, options ? 340 : 296, 240, 50);
+        secondary.Place(240, options ? 394 : 356, 240, 30);
         if (stage == "welcome") { primary.Text = "Установить"; secondary.Text = "Параметры установки"; }
-        if (o) { primary.Text = "Установить"; secondary.Text = "Назад"; }
+        if (options) { primary.Text = "Установить"; secondary.Text = "Назад"; }
         if (stage == "done") primary.Text = "Запустить Velribex";
         if (stage == "error") { primary.Text = "Повторить"; secondary.Text = "Закрыть"; }
         primary.Invalidate(); secondary.Invalidate();
@@ -327,11 +327,11 @@ internal class SetupForm : Form
     {
         var g = UiToolkit.Prep(e.Graphics);
         DrawWindowButtons(g);
-        bool o = stage == "options";
+        bool options = stage == "options";
         if (logo is not null)
         {
-            float lh = o ? 30 : 56, lw = logo.Width * lh / logo.Height;
-            g.DrawImage(logo, (W - lw) / 2, o ? 52 : 118, lw, lh);
+            float lh = options ? 30 : 56, lw = logo.Width * lh / logo.Height;
+            g.DrawImage(logo, (W - lw) / 2, options ? 52 : 118, lw, lh);
         }
         using var title = UiToolkit.CreateFont(19, true);
         using var body = UiToolkit.CreateFont(15, false);
@@ -341,7 +341,7 @@ internal class SetupForm : Form
             UiToolkit.Center(g, "Фильмы и сериалы — у тебя на компьютере.", body, UiToolkit.Muted, 196);
             UiToolkit.Center(g, "Версия 0.2.0  ·  app-home.example", small, UiToolkit.Dim, 404);
         }
-        else if (o)
+        else if (options)
         {
             UiToolkit.Center(g, "Параметры установки", title, UiToolkit.Text, 104);
             using (var t = new SolidBrush(UiToolkit.Muted)) g.DrawString("Папка установки", small, t, 148, 176);
