@@ -378,9 +378,8 @@ internal class SetupForm : Form
             using (var p = UiToolkit.Rounded(MinR, 8)) { using var b = new SolidBrush(UiToolkit.Surface); g.FillPath(b, p); }
         using (var p = new Pen(stage == "installing" ? UiToolkit.Dim : (overClose ? UiToolkit.Text : UiToolkit.Muted), 1.4f))
         {
-            var r = CloseR;
-            g.DrawLine(p, r.X + 13, r.Y + 10, r.Right - 13, r.Bottom - 10);
-            g.DrawLine(p, r.Right - 13, r.Y + 10, r.X + 13, r.Bottom - 10);
+            g.DrawLine(p, CloseR.X + 13, CloseR.Y + 10, CloseR.Right - 13, CloseR.Bottom - 10);
+            g.DrawLine(p, CloseR.Right - 13, CloseR.Y + 10, CloseR.X + 13, CloseR.Bottom - 10);
         }
         using (var p = new Pen(overMin ? UiToolkit.Text : UiToolkit.Muted, 1.4f))
             g.DrawLine(p, MinR.X + 12, MinR.Y + 15, MinR.Right - 12, MinR.Y + 15);
